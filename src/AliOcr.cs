@@ -36,7 +36,7 @@ namespace xmst
         /// </summary>
         public void Text()
         {
-            String url = System.Windows.Forms.Application.StartupPath + "\\tttt.tts";
+            String url = Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts");
             // 读取图像
             FileStream inFile = new FileStream(url, FileMode.Open);
             BinaryReader binaryReader = new BinaryReader(inFile);
@@ -111,7 +111,7 @@ namespace xmst
                 {
                     ss.Append(j["word"] + "\r\n");
                 }
-                string u= System.Windows.Forms.Application.StartupPath + "\\ocr\\"+DateTime.Now.ToFileTimeUtc().ToString()+".txt";
+                string u= Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString()+".txt");
                 File.WriteAllText(u,ss.ToString());
                 System.Diagnostics.Process.Start("notepad.exe",u);
             }
@@ -142,9 +142,9 @@ namespace xmst
                 // The image is saved as JPEG whatever its source format, so the service always
                 // gets one encoding. Text and Excel(int) read this same file and do not create it,
                 // so it must exist before they run.
-                bmpTest.Save(System.Windows.Forms.Application.StartupPath + "\\tttt.tts", System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmpTest.Save(Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts"), System.Drawing.Imaging.ImageFormat.Jpeg);
 
-                var url = System.Windows.Forms.Application.StartupPath + "\\tttt.tts";
+                var url = Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts");
                 var bodys = "{\"format\": \"xlsx\", \"finance\": false, \"dir_assure\": false}";
                 var method = "POST";
                 var url2 = "https://form.market.alicloudapi.com/api/predict/ocr_table_parse";
@@ -240,7 +240,7 @@ namespace xmst
                         // ToFileTimeUtc counts 100-nanosecond ticks since 1601, for example
                         // 132000000000000000. Two saves within the same tick would get the same
                         // name.
-                        String saveFile = System.Windows.Forms.Application.StartupPath + "\\ocr\\" + DateTime.Now.ToFileTimeUtc().ToString() + ".xls";
+                        String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xls");
 
                         WriteExcel(result, saveFile);
                         tt.Add(saveFile);
@@ -271,10 +271,10 @@ namespace xmst
                     HSSFWorkbook workbook = new HSSFWorkbook(file);
                     // Only sheet 0 of each source is copied. Extra sheets in an input are dropped.
                     HSSFSheet sheet = workbook.GetSheetAt(0) as HSSFSheet;
-                    // The sheet name is the text between the last backslash and the last dot. For
-                    // example, "C:\app\ocr\132.xls" becomes "132". A path with no dot after the
-                    // last backslash gives a negative length, and Substring throws.
-                    String name = c.Substring(c.LastIndexOf("\\") + 1, c.LastIndexOf(".") - c.LastIndexOf("\\") -1);
+                    // The sheet name is the text between the last directory separator and the last
+                    // dot. For example, "C:\app\ocr\132.xls" becomes "132". A path with no dot after
+                    // the last separator gives a negative length, and Substring throws.
+                    String name = c.Substring(c.LastIndexOf(Path.DirectorySeparatorChar) + 1, c.LastIndexOf(".") - c.LastIndexOf(Path.DirectorySeparatorChar) -1);
                     // The two true flags ask NPOI to copy styles and to keep the sheet values
                     // rather than formulas-only structure. The target workbook must be HSSF
                     // because the sources are.
@@ -295,7 +295,7 @@ namespace xmst
         /// </summary>
         public void Excel(int time)
         {
-            var url = System.Windows.Forms.Application.StartupPath + "\\tttt.tts";
+            var url = Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts");
             var bodys = "{\"format\": \"xlsx\", \"finance\": false, \"dir_assure\": false}";
             var method = "POST";
             var url2 = "https://form.market.alicloudapi.com/api/predict/ocr_table_parse";
@@ -379,7 +379,7 @@ namespace xmst
                 else
                 {
                     result = jo["tables"].ToString();
-                    String saveFile = System.Windows.Forms.Application.StartupPath + "\\ocr\\" + DateTime.Now.ToFileTimeUtc().ToString() + ".xls";
+                    String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xls");
 
                     WriteExcel(result, saveFile);
                     System.Diagnostics.Process.Start(saveFile);
