@@ -9,6 +9,7 @@ using System.Windows.Forms; // 使用的时候需要添加引用"System.Windows.
 using System.Net;
 using System.IO;
 using System.Web;
+using System.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NPOI.HSSF.UserModel;
@@ -50,7 +51,7 @@ namespace xmst
             // min_size and the output flags go to the service unchanged. The image is embedded as
             // plain base64 with no data-URI prefix.
             var bodys = "{\"image\":\"" + base64 + "\",\"configure\":{\"min_size\":16,\"output_prob\":true,\"output_keypoints\":false}}";
-            var url2 = "https://tysbgpu.market.alicloudapi.com/api/predict/ocr_general";
+            var url2 = ConfigurationManager.AppSettings["ocr_general"];
             var method = "POST";
             HttpWebRequest httpRequest = null;
             HttpWebResponse httpResponse = null;
@@ -147,7 +148,7 @@ namespace xmst
                 var url = Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts");
                 var bodys = "{\"format\": \"xlsx\", \"finance\": false, \"dir_assure\": false}";
                 var method = "POST";
-                var url2 = "https://form.market.alicloudapi.com/api/predict/ocr_table_parse";
+                var url2 = ConfigurationManager.AppSettings["ocr_table_parse"];
                 string body_str;
                 // The path is always local, so the base64 branch is the one taken. The URL form is
                 // used only if the path is changed to start with "http".
@@ -245,8 +246,15 @@ namespace xmst
                         WriteExcel(result, saveFile);
                         tt.Add(saveFile);
                         // Starting the file path opens it with whatever program the shell
-                        // associates with .xls.
-                        System.Diagnostics.Process.Start(saveFile);
+                        // associates with .xls; Mono on Linux cannot, so xdg-open does it there.
+                        if (Environment.OSVersion.Platform == PlatformID.Unix)
+                        {
+                            System.Diagnostics.Process.Start("xdg-open", saveFile);
+                        }
+                        else
+                        {
+                            System.Diagnostics.Process.Start(saveFile);
+                        }
                     }
                 }
             }
@@ -298,7 +306,7 @@ namespace xmst
             var url = Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts");
             var bodys = "{\"format\": \"xlsx\", \"finance\": false, \"dir_assure\": false}";
             var method = "POST";
-            var url2 = "https://form.market.alicloudapi.com/api/predict/ocr_table_parse";
+            var url2 = ConfigurationManager.AppSettings["ocr_table_parse"];
 
             string body_str;
             // This is the same request as the loop in Excel(ArrayList), sent once for the current
@@ -382,7 +390,14 @@ namespace xmst
                     String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xls");
 
                     WriteExcel(result, saveFile);
-                    System.Diagnostics.Process.Start(saveFile);
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    {
+                        System.Diagnostics.Process.Start("xdg-open", saveFile);
+                    }
+                    else
+                    {
+                        System.Diagnostics.Process.Start(saveFile);
+                    }
                 }
             }
         }
