@@ -120,7 +120,7 @@ namespace xmst
 
         /// <summary>
         /// Takes the list of image paths and sends each one to the table-parse endpoint. Each
-        /// result is saved as its own .xls and opened. An empty appcode stops everything before any
+        /// result is saved as its own .xlsx and opened. An empty appcode stops everything before any
         /// file is touched.
         /// </summary>
         public void Excel(ArrayList files)
@@ -241,12 +241,12 @@ namespace xmst
                         // ToFileTimeUtc counts 100-nanosecond ticks since 1601, for example
                         // 132000000000000000. Two saves within the same tick would get the same
                         // name.
-                        String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xls");
+                        String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xlsx");
 
                         WriteExcel(result, saveFile);
                         tt.Add(saveFile);
                         // Starting the file path opens it with whatever program the shell
-                        // associates with .xls; Mono on Linux cannot, so xdg-open does it there.
+                        // associates with .xlsx; Mono on Linux cannot, so xdg-open does it there.
                         if (Environment.OSVersion.Platform == PlatformID.Unix)
                         {
                             System.Diagnostics.Process.Start("xdg-open", saveFile);
@@ -387,7 +387,7 @@ namespace xmst
                 else
                 {
                     result = jo["tables"].ToString();
-                    String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xls");
+                    String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xlsx");
 
                     WriteExcel(result, saveFile);
                     if (Environment.OSVersion.Platform == PlatformID.Unix)

@@ -126,7 +126,7 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
     {
         string output = Run(OcrServer.AppCode, null, "excel", Path.Combine(Pictures, "table1.png"), Path.Combine(Pictures, "table2.png"));
 
-        string[] tables = Results(".xls");
+        string[] tables = Results(".xlsx");
         Assert.Equal(2, tables.Length);
         Assert.Equal([["NAME", "PRICE"], ["APPLE", "12"]], Cells(tables[0]));
         Assert.Equal([["CITY", "YEAR"], ["PARIS", "1999"], ["ROME", "2004"]], Cells(tables[1]));
@@ -138,7 +138,7 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
     {
         string output = Run(OcrServer.AppCode, null, "table", Path.Combine(Pictures, "table1.png"));
 
-        string table = Assert.Single(Results(".xls"));
+        string table = Assert.Single(Results(".xlsx"));
         Assert.Equal([["NAME", "PRICE"], ["APPLE", "12"]], Cells(table));
         Assert.Contains("xdg-open: " + table, output);
     }
@@ -150,7 +150,7 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
 
         Assert.False(File.Exists(Path.Combine(dir, "tttt.tts")));
         Assert.DoesNotContain("http error", output);
-        Assert.Empty(Results(".xls"));
+        Assert.Empty(Results(""));
     }
 
     [Fact]
@@ -159,7 +159,7 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
         string output = Run("wrong-appcode", "^AppCode", "excel", Path.Combine(Pictures, "table1.png"));
 
         Assert.Contains("http error code: Forbidden", output);
-        Assert.Empty(Results(".xls"));
+        Assert.Empty(Results(""));
     }
 
     [Fact]
@@ -168,7 +168,7 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
         string output = Run(OcrServer.AppCode, "^OK$", "excel", Path.Combine(Pictures, "blank.png"));
 
         Assert.Contains("\"httpcode\":400", output);
-        Assert.Empty(Results(".xls"));
+        Assert.Empty(Results(""));
     }
 
     [Fact]
