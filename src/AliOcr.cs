@@ -75,25 +75,38 @@ namespace xmst
             httpRequest.Headers.Add("Authorization", "APPCODE " + appcode);
             //根据API的要求，定义相对应的Content-Type
             httpRequest.ContentType = "application/json; charset=UTF-8";
-            if (0 < bodys.Length)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(bodys);
-                using (Stream stream = httpRequest.GetRequestStream())
-                {
-                    stream.Write(data, 0, data.Length);
-                }
-            }
             try
             {
+                if (0 < bodys.Length)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(bodys);
+                    using (Stream stream = httpRequest.GetRequestStream())
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
+                }
                 httpResponse = (HttpWebResponse)httpRequest.GetResponse();
             }
             catch (WebException ex)
             {
                 httpResponse = (HttpWebResponse)ex.Response;
+                // No connection or no answer: there is no response to read.
+                if (httpResponse == null)
+                {
+                    MessageBox.Show("网络请求出错:" + ex.Message);
+                    return;
+                }
             }
             Console.WriteLine(httpResponse.StatusCode);
             Console.WriteLine(httpResponse.Method);
             Console.WriteLine(httpResponse.Headers);
+            // A refused request (a wrong appcode gets 403) carries its reason in the header, not JSON.
+            if (!(httpResponse.StatusCode == HttpStatusCode.OK))
+            {
+                MessageBox.Show(String.Format("PDF识别出现问题，代码{0}，信息{1}", (int)httpResponse.StatusCode, httpResponse.GetResponseHeader("X-Ca-Error-Message")));
+                httpResponse.Close();
+                return;
+            }
             Stream st = httpResponse.GetResponseStream();
             StreamReader reader = new StreamReader(st, Encoding.GetEncoding("utf-8"));
             string result = reader.ReadToEnd();
@@ -181,24 +194,30 @@ namespace xmst
                 httpRequest.Method = method;
                 httpRequest.Headers.Add("Authorization", "APPCODE " + appcode);
                 httpRequest.ContentType = "application/json; charset=UTF-8";
-                if (0 < body_str.Length)
-                {
-                    byte[] data = Encoding.UTF8.GetBytes(body_str);
-                    using (Stream stream = httpRequest.GetRequestStream())
-                    {
-                        stream.Write(data, 0, data.Length);
-                    }
-                }
 
                 try
                 {
+                    if (0 < body_str.Length)
+                    {
+                        byte[] data = Encoding.UTF8.GetBytes(body_str);
+                        using (Stream stream = httpRequest.GetRequestStream())
+                        {
+                            stream.Write(data, 0, data.Length);
+                        }
+                    }
                     httpResponse = (HttpWebResponse)httpRequest.GetResponse();
                 }
                 catch (WebException ex)
                 {
                     // A non-success status raises WebException. Its Response still carries the
                     // status and the X-Ca-Error-Message header that the branch below inspects.
+                    // No connection or no answer leaves no Response; the next image is tried.
                     httpResponse = (HttpWebResponse)ex.Response;
+                    if (httpResponse == null)
+                    {
+                        MessageBox.Show("网络请求出错:" + ex.Message);
+                        continue;
+                    }
                 }
                 if(!(httpResponse.StatusCode == HttpStatusCode.OK))
                 {
@@ -340,21 +359,26 @@ namespace xmst
             httpRequest.Method = method;
             httpRequest.Headers.Add("Authorization", "APPCODE " + appcode);
             httpRequest.ContentType = "application/json; charset=UTF-8";
-            if (0 < body_str.Length)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(body_str);
-                using (Stream stream = httpRequest.GetRequestStream())
-                {
-                    stream.Write(data, 0, data.Length);
-                }
-            }
             try
             {
+                if (0 < body_str.Length)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(body_str);
+                    using (Stream stream = httpRequest.GetRequestStream())
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
+                }
                 httpResponse = (HttpWebResponse)httpRequest.GetResponse();
             }
             catch (WebException ex)
             {
                 httpResponse = (HttpWebResponse)ex.Response;
+                if (httpResponse == null)
+                {
+                    MessageBox.Show("网络请求出错:" + ex.Message);
+                    return;
+                }
             }
             if (!(httpResponse.StatusCode == HttpStatusCode.OK))
             {

@@ -37,6 +37,7 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
 {
     static readonly string Pictures = Path.Combine(OcrServer.Root, "tests/pictures");
     readonly string dir = Directory.CreateTempSubdirectory("xmst").FullName;
+    int port = ocr.Port;
 
     // Runs xmst; where a message box is expected, waits for the window named box and closes it.
     // A box without caption is found by its OK button; Mono's WM_NAME garbles non-ASCII captions.
@@ -49,7 +50,7 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             }
         }
-        string url = $"http://127.0.0.1:{ocr.Port}/api/predict/";
+        string url = $"http://127.0.0.1:{port}/api/predict/";
         File.WriteAllText(Path.Combine(dir, "xmst.exe.config"), $"""
             <configuration><appSettings>
             <add key="appcode" value="{appcode}" />
@@ -153,12 +154,27 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
         Assert.Empty(Results(""));
     }
 
-    [Fact]
-    public void RefusedAppcodeShowsTheAppcodeBoxAndSavesNothing()
+    [Theory]
+    [InlineData("excel", "^AppCode")]
+    [InlineData("text", "^OK$")]
+    public void RefusedAppcodeShowsABoxAndSavesNothing(string command, string box)
     {
-        string output = Run("wrong-appcode", "^AppCode", "excel", Path.Combine(Pictures, "table1.png"));
+        string output = Run("wrong-appcode", box, command, Path.Combine(Pictures, "table1.png"));
 
-        Assert.Contains("http error code: Forbidden", output);
+        Assert.Contains("Forbidden", output);
+        Assert.Empty(Results(""));
+    }
+
+    [Theory]
+    [InlineData("text")]
+    [InlineData("table")]
+    [InlineData("excel")]
+    public void UnreachableServiceShowsABoxAndSavesNothing(string command)
+    {
+        port = 1;
+
+        Run(OcrServer.AppCode, "^OK$", command, Path.Combine(Pictures, "table1.png"));
+
         Assert.Empty(Results(""));
     }
 
