@@ -286,15 +286,14 @@ namespace xmst
         /// </summary>
         public static void ExcelCombine(ArrayList combineFiles,String excelfile)
         {
+            FileStream fileexcelw = null;
+            FileStream file = null;
             try
             {
-                // FileMode.Create truncates an existing output file before any input is read.
-                FileStream fileexcelw = new FileStream(excelfile, FileMode.Create);
-
                 HSSFWorkbook workbookw = new HSSFWorkbook();
                 foreach (string c in combineFiles)
                 {
-                    FileStream file = new FileStream(c, FileMode.Open, FileAccess.Read);
+                    file = new FileStream(c, FileMode.Open, FileAccess.Read);
                     HSSFWorkbook workbook = new HSSFWorkbook(file);
                     // Only sheet 0 of each source is copied. Extra sheets in an input are dropped.
                     HSSFSheet sheet = workbook.GetSheetAt(0) as HSSFSheet;
@@ -308,10 +307,15 @@ namespace xmst
                     sheet.CopyTo(workbookw, name, true, true);
                     file.Close();
                 }
+                // FileMode.Create truncates the output only once every input is read, so an output
+                // that is also an input, or an earlier result, survives a failed read.
+                fileexcelw = new FileStream(excelfile, FileMode.Create);
                 workbookw.Write(fileexcelw);
                 fileexcelw.Close();
             }catch(Exception e)
             {
+                file?.Close();
+                fileexcelw?.Close();
                 MessageBox.Show("Excel合并出错:"+e.Message);
             }
         }

@@ -205,6 +205,18 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
     }
 
     [Fact]
+    public void CombineIntoOneOfItsInputsKeepsThatInputsSheet()
+    {
+        WriteWorkbook(Path.Combine(dir, "a.xls"), "alpha");
+        WriteWorkbook(Path.Combine(dir, "b.xls"), "beta");
+
+        Run(OcrServer.AppCode, null, "combine", Path.Combine(dir, "a.xls"), Path.Combine(dir, "a.xls"), Path.Combine(dir, "b.xls"));
+
+        using var file = File.OpenRead(Path.Combine(dir, "a.xls"));
+        Assert.Equal("alpha", new HSSFWorkbook(file).GetSheet("a").GetRow(0).GetCell(0).StringCellValue);
+    }
+
+    [Fact]
     public void CombineShowsAFailureInsteadOfThrowing()
     {
         File.WriteAllText(Path.Combine(dir, "notes.xls"), "not a workbook");
