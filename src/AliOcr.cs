@@ -110,6 +110,7 @@ namespace xmst
             Stream st = httpResponse.GetResponseStream();
             StreamReader reader = new StreamReader(st, Encoding.GetEncoding("utf-8"));
             string result = reader.ReadToEnd();
+            reader.Close();
             Console.WriteLine("\n");
             JObject jo = JObject.Parse(result);
             // A non-empty "httpcode" means the service reported an error. Otherwise "ret" is
@@ -157,6 +158,7 @@ namespace xmst
                 // gets one encoding. Text and Excel(int) read this same file and do not create it,
                 // so it must exist before they run.
                 bmpTest.Save(Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts"), System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmpTest.Dispose();
 
                 var url = Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts");
                 var bodys = "{\"format\": \"xlsx\", \"finance\": false, \"dir_assure\": false}";
@@ -236,12 +238,14 @@ namespace xmst
                     {
                         MessageBox.Show(String.Format("appcode错误，请打开菜单'设置'填写,错误信息{0}", httpResponse.GetResponseHeader("X-Ca-Error-Message")), "AppCode错误");
                     }
+                    readerbody.Close();
                 }
                 else
                 {
                     Stream st = httpResponse.GetResponseStream();
                     StreamReader reader = new StreamReader(st, Encoding.GetEncoding("utf-8"));
                     String result = reader.ReadToEnd();
+                    reader.Close();
                     Console.WriteLine(result);
                     // 处理数据
                     JObject jo = JObject.Parse(result);
@@ -249,7 +253,7 @@ namespace xmst
                     if (Convert.ToString(jo["httpcode"]).Length > 0)
                     {
                         MessageBox.Show(String.Format("PDF识别出现问题，代码{0}，信息{1}", jo["httpcode"], jo["ErrorCode"]));
-                        return;
+                        continue;
                     }
                     else
                     {
@@ -398,12 +402,14 @@ namespace xmst
                 {
                     MessageBox.Show(String.Format("appcode错误，请打开菜单'VIP设置'填写,错误信息{0}", httpResponse.GetResponseHeader("X-Ca-Error-Message")), "AppCode错误");
                 }
+                readerbody.Close();
             }
             else
             {
                 Stream st = httpResponse.GetResponseStream();
                 StreamReader reader = new StreamReader(st, Encoding.GetEncoding("utf-8"));
                 String result = reader.ReadToEnd();
+                reader.Close();
                 Console.WriteLine(result);
                 // 处理数据
                 JObject jo = JObject.Parse(result);

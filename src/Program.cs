@@ -47,6 +47,7 @@ namespace xmst
         {
             System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(image);
             bmp.Save(Path.Combine(Application.StartupPath, "tttt.tts"), System.Drawing.Imaging.ImageFormat.Jpeg);
+            bmp.Dispose();
         }
     }
 }
