@@ -155,13 +155,13 @@ public class XmstTests(OcrServer ocr) : IClassFixture<OcrServer>
     }
 
     [Theory]
-    [InlineData("excel", "^AppCode")]
-    [InlineData("text", "^OK$")]
-    public void RefusedAppcodeShowsABoxAndSavesNothing(string command, string box)
+    [InlineData("excel", "^AppCode", "http error code: Forbidden")]
+    [InlineData("text", "^OK$", "Forbidden")]
+    public void RefusedAppcodeShowsABoxAndSavesNothing(string command, string box, string printed)
     {
         string output = Run("wrong-appcode", box, command, Path.Combine(Pictures, "table1.png"));
 
-        Assert.Contains("Forbidden", output);
+        Assert.Contains(printed, output);
         Assert.Empty(Results(""));
     }
 
