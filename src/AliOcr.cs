@@ -144,10 +144,6 @@ namespace xmst
                 MessageBox.Show("appcode填写错误，请打开菜单'设置'填写");
                 return;
             }
-            // This path is built but never written here; each recognized image gets its own file
-            // name below.
-            String excelDir = System.Windows.Forms.Application.StartupPath + "\\ocr\\" + DateTime.Now.ToFileTimeUtc().ToString() + ".xls";
-            ArrayList tt = new ArrayList();
             // All images go through the same temporary file, which is overwritten on each pass.
             // The loop therefore has to stay sequential: a second image written before the first
             // is read would send the wrong picture.
@@ -267,7 +263,6 @@ namespace xmst
                         String saveFile = Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString() + ".xlsx");
 
                         WriteExcel(result, saveFile);
-                        tt.Add(saveFile);
                         // Starting the file path opens it with whatever program the shell
                         // associates with .xlsx; Mono on Linux cannot, so xdg-open does it there.
                         if (Environment.OSVersion.Platform == PlatformID.Unix)
