@@ -121,14 +121,14 @@ namespace xmst
             }
             else
             {
-                StringBuilder ss = new StringBuilder();
+                StringBuilder text = new StringBuilder();
                 foreach(JToken j in jo["ret"])
                 {
-                    ss.Append(j["word"] + "\r\n");
+                    text.Append(j["word"] + "\r\n");
                 }
-                string u= Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString()+".txt");
-                File.WriteAllText(u,ss.ToString());
-                System.Diagnostics.Process.Start("notepad.exe",u);
+                string saveFile= Path.Combine(System.Windows.Forms.Application.StartupPath, "ocr", DateTime.Now.ToFileTimeUtc().ToString()+".txt");
+                File.WriteAllText(saveFile,text.ToString());
+                System.Diagnostics.Process.Start("notepad.exe",saveFile);
             }
         }
 
@@ -149,12 +149,12 @@ namespace xmst
             // is read would send the wrong picture.
             foreach (string tu in files)
             {
-                System.Drawing.Bitmap bmpTest = new System.Drawing.Bitmap(tu.ToString());
+                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(tu);
                 // The image is saved as JPEG whatever its source format, so the service always
                 // gets one encoding. Text and Excel(int) read this same file and do not create it,
                 // so it must exist before they run.
-                bmpTest.Save(Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts"), System.Drawing.Imaging.ImageFormat.Jpeg);
-                bmpTest.Dispose();
+                bmp.Save(Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts"), System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmp.Dispose();
 
                 var url = Path.Combine(System.Windows.Forms.Application.StartupPath, "tttt.tts");
                 var bodys = "{\"format\": \"xlsx\", \"finance\": false, \"dir_assure\": false}";
@@ -450,11 +450,11 @@ namespace xmst
                 // JToken.ToString do not change the decoded bytes.
                 base64 = base64.Replace("\n", "\r\n");
                 // 文件写
-                FileStream ifs = new FileStream(saveFile, FileMode.OpenOrCreate, FileAccess.Write);
+                FileStream file = new FileStream(saveFile, FileMode.OpenOrCreate, FileAccess.Write);
 
-                byte[] cc = Convert.FromBase64String(base64);
-                ifs.Write(cc, 0, cc.Length);
-                ifs.Close();
+                byte[] bytes = Convert.FromBase64String(base64);
+                file.Write(bytes, 0, bytes.Length);
+                file.Close();
             }
             catch(Exception e)
             {
