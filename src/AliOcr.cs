@@ -101,7 +101,7 @@ namespace xmst
             Console.WriteLine(httpResponse.Method);
             Console.WriteLine(httpResponse.Headers);
             // A refused request (a wrong appcode gets 403) carries its reason in the header, not JSON.
-            if (!(httpResponse.StatusCode == HttpStatusCode.OK))
+            if (httpResponse.StatusCode != HttpStatusCode.OK)
             {
                 MessageBox.Show(String.Format("PDF识别出现问题，代码{0}，信息{1}", (int)httpResponse.StatusCode, httpResponse.GetResponseHeader("X-Ca-Error-Message")));
                 httpResponse.Close();
@@ -217,7 +217,7 @@ namespace xmst
                         continue;
                     }
                 }
-                if(!(httpResponse.StatusCode == HttpStatusCode.OK))
+                if (httpResponse.StatusCode != HttpStatusCode.OK)
                 {
                     // example for parameter error
                     Console.WriteLine("http error code: " + httpResponse.StatusCode);
@@ -383,7 +383,7 @@ namespace xmst
                     return;
                 }
             }
-            if (!(httpResponse.StatusCode == HttpStatusCode.OK))
+            if (httpResponse.StatusCode != HttpStatusCode.OK)
             {
                 // example for parameter error
                 Console.WriteLine("http error code: " + httpResponse.StatusCode);
